@@ -1,0 +1,50 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace BusXplorer.Utils.Converter;
+
+public class FlexibleConverter<T> : JsonConverter<T>
+{
+    public override T? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        try
+        {
+            // Strings are accepted for any T: enum names ignoring case, others through
+            // Convert.ChangeType.
+            if (reader.TokenType == JsonTokenType.String)
+            {
+                var str = reader.GetString();
+                if (typeof(T).IsEnum && str != null)
+                {
+                    return (T)Enum.Parse(typeof(T), str, true);
+                }
+                else if (str != null)
+                {
+                    return (T)Convert.ChangeType(str, typeof(T));
+                }
+            }
+            if (reader.TokenType == JsonTokenType.Number)
+            {
+                if (typeof(T) == typeof(int)) return (T)(object)reader.GetInt32();
+                if (typeof(T) == typeof(long)) return (T)(object)reader.GetInt64();
+                if (typeof(T) == typeof(float)) return (T)(object)reader.GetSingle();
+                if (typeof(T) == typeof(double)) return (T)(object)reader.GetDouble();
+                if (typeof(T) == typeof(decimal)) return (T)(object)reader.GetDecimal();
+                // Numbers become strings in invariant culture, so 1.5 stays "1.5".
+                if (typeof(T) == typeof(string)) return (T)(object)string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}", reader.GetDecimal());
+            }
+            if (reader.TokenType == JsonTokenType.True || reader.TokenType == JsonTokenType.False)
+            {
+                if (typeof(T) == typeof(bool)) return (T)(object)reader.GetBoolean();
+            }
+
+        }
+        catch
+        {
+            Logger.Warn("Failed to parse {Type} from JSON", typeof(T).Name);
+        }
+        
+        // Token kinds with no matching branch, such as null, also return default(T).
+        return default;
+    }
+}
