@@ -82,15 +82,16 @@ public static class Bootstrap
 
     public static async Task Boot()
     {
-        // Checked before taking the semaphore as a fast path. IsReady is only ever set to false in
-        // the shown code, so this never returns early.
+        // Checked before taking the semaphore as a fast path: once Boot has completed, a second
+        // call returns at once.
         if (IsReady) return;
 
         await bootSemaphore.WaitAsync();
         try
         {
             Logger.Info("==== Start Bootstrap ====");
-            // nothing to do
+            IsReady = true;
+            OnReady?.Invoke(null, EventArgs.Empty);
             return;
         }
         catch (Exception ex)

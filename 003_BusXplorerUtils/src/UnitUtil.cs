@@ -8,7 +8,7 @@ public static partial class UnitUtil
     {
         var result = SplitUnit(input);
         if (result == null)
-            throw new ArgumentException("无效的频率值: " + input, nameof(input));
+            throw new ArgumentException("无效的时间值: " + input, nameof(input));
         
         // float.Parse uses the current culture, so the dot-decimal text the regex matched may
         // misparse where comma is the decimal mark.

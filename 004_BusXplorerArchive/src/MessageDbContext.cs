@@ -35,8 +35,10 @@ namespace BusXplorer.Archive
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            // FileName is set in the constructor, before EF Core first calls this.
-            optionsBuilder.UseSqlite($"Data Source={FileName}");
+            // FileName is set in the constructor, before EF Core first calls this. Without pooling
+            // the connection closes after each operation, so the write-ahead log is folded into the
+            // file and a copy of it holds every saved frame.
+            optionsBuilder.UseSqlite($"Data Source={FileName};Pooling=False");
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

@@ -47,4 +47,20 @@ public class FlexibleConverter<T> : JsonConverter<T>
         // Token kinds with no matching branch, such as null, also return default(T).
         return default;
     }
+
+    public override void Write(Utf8JsonWriter writer, T value, JsonSerializerOptions options)
+    {
+        // Enums are written as their name, so the reader above finds them again.
+        switch (value)
+        {
+            case null: writer.WriteNullValue(); break;
+            case bool b: writer.WriteBooleanValue(b); break;
+            case int i: writer.WriteNumberValue(i); break;
+            case long l: writer.WriteNumberValue(l); break;
+            case float f: writer.WriteNumberValue(f); break;
+            case double d: writer.WriteNumberValue(d); break;
+            case decimal m: writer.WriteNumberValue(m); break;
+            default: writer.WriteStringValue(value.ToString()); break;
+        }
+    }
 }
