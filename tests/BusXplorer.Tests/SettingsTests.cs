@@ -15,7 +15,8 @@ public class SettingsTests
     {
         using var services = TestSupport.Compose(out _);
         IConfigService config = services.GetRequiredService<IConfigService>();
-        Assert.Equal("seven", config.Get("config.missing", "seven"));
+        Assert.Equal(7, config.Get("config.missing", 7));
+        Assert.Null(config.Get<string>("config.missing"));
         Assert.Equal("made", config.Get("config.missing", () => "made"));
 
         config.Set("config.param", new ParamModel { Frequency = "5kHz" });
@@ -24,7 +25,9 @@ public class SettingsTests
         Assert.Equal(1, config.Increase("config.count"));
         Assert.Equal(2, config.Increase("config.count"));
         config.Remove("config.count");
-        Assert.Equal(0, config.Get("config.count", 0));
+        Assert.Equal(-1, config.Get("config.count", -1));
+        config.Set("config.zero", 0);
+        Assert.Equal(0, config.Get("config.zero", 5));
     }
 
     [Fact]

@@ -54,17 +54,17 @@ namespace BusXplorer.Core.Services
         public T Get<T>(string key, T defaultValue)
         {
             T? val = Get<T>(key);
-            // A stored value equal to default for a value type, such as 0, is returned as is,
-            // since only null falls back.
-            return val == null ? defaultValue : val;
+            // A stored value equal to default for a value type, such as 0, is returned as is; a
+            // missing key or null falls back.
+            return val == null || !Default.ContainsKey(key) ? defaultValue : val;
         }
 
         public T Get<T>(string key, Func<T> defaultFactory)
         {
             T? val = Get<T>(key);
-            // The factory runs only when the lookup gives null, so an expensive default is built
-            // lazily.
-            return val == null ? defaultFactory() : val;
+            // The factory runs only when the key is missing or the lookup gives null, so an
+            // expensive default is built lazily.
+            return val == null || !Default.ContainsKey(key) ? defaultFactory() : val;
         }
 
         public void Set<T>(string key, T value)
