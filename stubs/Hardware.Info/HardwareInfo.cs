@@ -41,11 +41,15 @@ public class HardwareInfo
     {
         var processors = File.ReadAllText("/proc/cpuinfo").Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
             .Select(Fields).Where(p => p.ContainsKey("processor")).ToList();
-        CpuList = processors.GroupBy(p => p.GetValueOrDefault("physical id", "0")).Select(g => new CPU
+        CpuList = processors.GroupBy(p => p.GetValueOrDefault("physical id", "0")).Select(g =>
         {
-            Name = g.First().GetValueOrDefault("model name")
-                ?? $"{RuntimeInformation.ProcessArchitecture} implementer {g.First().GetValueOrDefault("CPU implementer")} part {g.First().GetValueOrDefault("CPU part")}",
-            NumberOfCores = uint.TryParse(g.First().GetValueOrDefault("cpu cores"), out var cores) ? cores : (uint)g.Count()
+            var first = g.First();
+            return new CPU
+            {
+                Name = first.GetValueOrDefault("model name")
+                    ?? $"{RuntimeInformation.ProcessArchitecture} implementer {first.GetValueOrDefault("CPU implementer")} part {first.GetValueOrDefault("CPU part")}",
+                NumberOfCores = uint.TryParse(first.GetValueOrDefault("cpu cores"), out var cores) ? cores : (uint)g.Count()
+            };
         }).ToList();
     }
 

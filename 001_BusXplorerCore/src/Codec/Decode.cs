@@ -50,7 +50,7 @@ namespace BusXplorer.Core.Codec
                 {
                     return 0;
                 }
-                long length = WaveHeadLength + (long)BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(start + 2, 4));
+                long length = WavePacketLength(bytes, start);
                 return length <= count ? (int)length : 0;
             }
 
@@ -61,8 +61,14 @@ namespace BusXplorer.Core.Codec
         public static bool IsWaveFormData(byte[] bytes, int start, int length)
         {
             return length >= WaveHeadLength && bytes[start] == 0xAA && bytes[start + 1] == 0x55
-                && WaveHeadLength + (long)BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(start + 2, 4)) == length;
+                && WavePacketLength(bytes, start) == length;
         }
+
+        /// <summary>
+        /// Header plus the payload length that the header gives.
+        /// </summary>
+        private static long WavePacketLength(byte[] bytes, int start) =>
+            WaveHeadLength + (long)BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(start + 2, 4));
 
         public static byte[] GetWaveFormRawData(byte[] bytes, int start, int length)
         {
