@@ -38,8 +38,9 @@ public class InAppLogger : ILogEventSink
         var logMessage = logEvent.RenderMessage(null);
 
         var logText = $"{logTime} [{logLevel}] [{logThread}] {logMessage}";
-        // The event fires on the thread that logged, with a null sender.
-        WriteLogEvent(null, new LoggerEvent(logText));
+        // The event fires on the thread that logged, with a null sender; a handler removed
+        // meanwhile by another thread leaves nothing to call.
+        WriteLogEvent?.Invoke(null, new LoggerEvent(logText));
     }
 
     /// <summary>

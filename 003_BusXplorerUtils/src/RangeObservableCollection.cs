@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 
 namespace BusXplorer.Utils;
 
@@ -17,6 +18,8 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
             // Items are added without per-item notifications; one Reset follows at the end.
             this.Items.Add(value);
         }
+        this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+        this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
         this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
     
@@ -32,6 +35,8 @@ public class RangeObservableCollection<T> : ObservableCollection<T>
                 this.Items.Add(value);
             }
         }
+        this.OnPropertyChanged(new PropertyChangedEventArgs(nameof(Count)));
+        this.OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
         this.OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
     }
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace BusXplorer.Utils;
@@ -10,9 +11,9 @@ public static partial class UnitUtil
         if (result == null)
             throw new ArgumentException("无效的时间值: " + input, nameof(input));
         
-        // float.Parse uses the current culture, so the dot-decimal text the regex matched may
-        // misparse where comma is the decimal mark.
-        float number = float.Parse(result.Value.number ?? "0");
+        // The regex matches dot-decimal text, so it is parsed, and written back, in the invariant
+        // culture whatever the decimal mark of the current one.
+        float number = float.Parse(result.Value.number ?? "0", CultureInfo.InvariantCulture);
         string unit = result.Value.unit?.ToLower() ?? "";
         
         switch (unit.ToLower())
@@ -22,7 +23,7 @@ public static partial class UnitUtil
                 number *= 1000;
                 goto case "ms";
             case "ms":
-                return $"{number}ms";
+                return string.Create(CultureInfo.InvariantCulture, $"{number}ms");
             default:
                 throw new ArgumentException("暂不支持此时间单位: " + unit, nameof(input));
         }
@@ -34,7 +35,7 @@ public static partial class UnitUtil
         if (result == null)
             throw new ArgumentException("无效的频率值: " + input, nameof(input));
         
-        float number = float.Parse(result.Value.number ?? "0");
+        float number = float.Parse(result.Value.number ?? "0", CultureInfo.InvariantCulture);
         string unit = result.Value.unit?.ToLower() ?? "";
         
         switch (unit.ToLower())
@@ -48,7 +49,7 @@ public static partial class UnitUtil
                 number *= 1000000;
                 goto case "hz";
             case "hz":
-                return $"{number}Hz";
+                return string.Create(CultureInfo.InvariantCulture, $"{number}Hz");
             default:
                 throw new ArgumentException("暂不支持此频率单位: " + unit, nameof(input));
         }
@@ -61,7 +62,7 @@ public static partial class UnitUtil
         if (result == null)
             throw new ArgumentException("无效的电压值: " + input, nameof(input));
         
-        float number = float.Parse(result.Value.number ?? "0");
+        float number = float.Parse(result.Value.number ?? "0", CultureInfo.InvariantCulture);
         string unit = result.Value.unit?.ToLower() ?? "";
         
         switch (unit)
@@ -71,7 +72,7 @@ public static partial class UnitUtil
                 number *= 1000;
                 goto case "mv";
             case "mv":
-                return $"{number}mV";
+                return string.Create(CultureInfo.InvariantCulture, $"{number}mV");
             default:
                 throw new ArgumentException("暂不支持此电压单位: " + unit, nameof(input));
         }

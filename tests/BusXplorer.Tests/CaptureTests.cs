@@ -1,3 +1,4 @@
+using BusXplorer.Archive;
 using BusXplorer.Core;
 using BusXplorer.Core.Messages;
 using BusXplorer.Core.Proto;
@@ -87,8 +88,11 @@ public class ArchiveTests
         Assert.Equal(copy, archive.ArchivePath);
         Assert.Equal(2, (await archive.QueryCAN()).Count);
 
+        MessageDbContext previous = archive.DbContext;
+        await archive.Open(first);
+        Assert.Throws<ObjectDisposedException>(() => previous.Messages.Count());
         await archive.Open();
-        Assert.Equal(copy, archive.ArchivePath);
+        Assert.Equal(first, archive.ArchivePath);
         await archive.Close();
         Assert.Null(archive.ArchivePath);
     }

@@ -1,9 +1,11 @@
+using System.Reflection;
 using System.Text;
 
 using BusXplorer.Constant;
 using BusXplorer.Core;
 using BusXplorer.Core.Codec;
 using BusXplorer.Core.Messages;
+using BusXplorer.Core.Services;
 using BusXplorer.Model;
 using BusXplorer.Model.Cmd;
 
@@ -105,11 +107,16 @@ public sealed class DeviceTests : IDisposable
     }
 
     [Fact]
-    public async Task WaveformPacket_IsAcknowledged()
+    public async Task WaveformPacket_IsAcknowledged_AndAnAckThatCannotBeWrittenIsOnlyLogged()
     {
         await Connect();
-        fake.Send([0xAA, 0x55, 3, 0, 0, 0, 1, 2, 3]);
+        byte[] packet = [0xAA, 0x55, 3, 0, 0, 0, 1, 2, 3];
+        fake.Send(packet);
         Assert.Equal("{\"cmd\":\"waveformData\",\"param\":\"success\"}", fake.Next());
+
+        await device.DisconnectAsync();
+        typeof(DeviceService).GetMethod("IOService_DataReceived", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(device, [null, packet]);
+        await Task.Delay(200);
     }
 
     [Fact]

@@ -18,6 +18,7 @@ public class SettingsTests
         Assert.Equal(7, config.Get("config.missing", 7));
         Assert.Null(config.Get<string>("config.missing"));
         Assert.Equal("made", config.Get("config.missing", () => "made"));
+        Assert.Equal(9, config.Get("config.missing", () => 9));
 
         config.Set("config.param", new ParamModel { Frequency = "5kHz" });
         Assert.Equal("5kHz", config.Get<ParamModel>("config.param")!.Frequency);

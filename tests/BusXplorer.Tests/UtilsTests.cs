@@ -1,3 +1,5 @@
+using System.Globalization;
+
 using BusXplorer.Archive;
 using BusXplorer.Archive.Entities;
 using BusXplorer.Constant;
@@ -41,6 +43,23 @@ public class UtilsTests
         Assert.Equal("2000mV", UnitUtil.ToProtocalVoltage("2V"));
         Assert.Contains("时间", Assert.Throws<ArgumentException>(() => UnitUtil.ToProtocolTimeUnit("abc")).Message);
         Assert.Throws<ArgumentException>(() => UnitUtil.ToProtocolFrequency("5ms"));
+    }
+
+    [Fact]
+    public void DecimalText_ReadsTheSame_WhereTheCultureUsesADecimalComma()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("1500ms", UnitUtil.ToProtocolTimeUnit("1.5s"));
+            Assert.Equal("0.5mV", UnitUtil.ToProtocalVoltage("0.5mV"));
+            Assert.Equal(1.5, JSON.Deserialize<double>("\"1.5\""));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

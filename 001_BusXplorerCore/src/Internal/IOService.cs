@@ -80,6 +80,9 @@ namespace BusXplorer.Core.Internal
                 client!.Disconnected += this.Client_Disconnected;
 
                 this.cts = new CancellationTokenSource();
+                // A partial package of an earlier link, closed or dropped, must not be joined to
+                // this link's data.
+                this.portOffset = 0;
                 // The thread only starts the async loop; after its first await the loop continues
                 // on the thread pool.
                 this.readThread = new Thread(() => this.StartRead(cts.Token));
@@ -99,6 +102,7 @@ namespace BusXplorer.Core.Internal
                 readThread?.Join();
 
                 this.Cleanup();
+                throw;
             }
         }
 
@@ -172,7 +176,7 @@ namespace BusXplorer.Core.Internal
                 Logger.Info($"Codec::数据过长: 已缓存 = {portOffset} 新收到 = {data.Length} 最大缓冲区 = {portBuff.Length} ");
                 if (portOffset > 0)
                 {
-                    Logger.Warn($"Codec::丢弃已缓存数据: {portBuff.Take(portOffset).ToArray()}");
+                    Logger.Warn($"Codec::丢弃已缓存数据: {portBuff.ToHexString(portOffset)}");
                 }
 
                 // After overflow the buffer restarts empty; the next package may arrive truncated.

@@ -51,9 +51,14 @@ public class ArchiveService : IArchiveService
 		try
 		{
 			Logger.Debug("打开文件: {path}", fileName);
-			// DbContext is replaced only after LoadFile succeeds. The previous context is not
-			// disposed here.
+			// DbContext is replaced only after LoadFile succeeds; the previous context is disposed
+			// then, so its connection does not stay open.
+			var oldDb = DbContext;
 			DbContext = await MessageDbContext.LoadFile(fileName);
+			if (oldDb is not null)
+			{
+				await oldDb.DisposeAsync();
+			}
 			IsUnsaved = false;
 			NotifyStatus();
 		}
@@ -189,11 +194,11 @@ public class ArchiveService : IArchiveService
 		// Subscribers are notified even when no archive is open and nothing is stored.
 		WeakReferenceMessenger.Default.Send(new ProtoDataMessage<CANProto>(proto));
 		// Post-increment, so the first save happens on the 12th Add and then every 12 adds. The
-		// save is not awaited, so its errors are not observed.
+		// save finishes before Add returns, and its errors reach the caller.
 		if (insertCount++ > 10)
 		{
 			insertCount = 0;
-			DbContext?.SaveChangesAsync();
+			DbContext?.SaveChanges();
 		}
 
 	}

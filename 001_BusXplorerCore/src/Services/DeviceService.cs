@@ -180,8 +180,15 @@ namespace BusXplorer.Core.Services
 
                 if (ProcessWaveData(data))
                 {
-                    // The acknowledgement tells the device the packet was taken.
-                    await SendComandWithoutResultAsync(CmdEnum.WaveFormData, CmdResultEnum.Success.Value);
+                    try
+                    {
+                        // The acknowledgement tells the device the packet was taken.
+                        await SendComandWithoutResultAsync(CmdEnum.WaveFormData, CmdResultEnum.Success.Value);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Error("数据处理失败！ Error: {@error}", ex);
+                    }
                 }
             }
             else
@@ -287,6 +294,8 @@ namespace BusXplorer.Core.Services
 
         public async Task DisconnectAsync()
         {
+            // A capture does not outlive its link, so no status message reports one as running.
+            IsRunning = false;
             await ioService.Close();
 
             Status = DeviceStatus.Disconnected;

@@ -10,7 +10,7 @@ public class FlexibleConverter<T> : JsonConverter<T>
         try
         {
             // Strings are accepted for any T: enum names ignoring case, others through
-            // Convert.ChangeType.
+            // Convert.ChangeType in the invariant culture, so "1.5" reads as 1.5 everywhere.
             if (reader.TokenType == JsonTokenType.String)
             {
                 var str = reader.GetString();
@@ -20,7 +20,7 @@ public class FlexibleConverter<T> : JsonConverter<T>
                 }
                 else if (str != null)
                 {
-                    return (T)Convert.ChangeType(str, typeof(T));
+                    return (T)Convert.ChangeType(str, typeof(T), System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             if (reader.TokenType == JsonTokenType.Number)
