@@ -53,6 +53,7 @@ public class ArchiveService : IArchiveService
 			Logger.Debug("打开文件: {path}", fileName);
 			// DbContext is replaced only after LoadFile succeeds; the previous context is disposed
 			// then, so its connection does not stay open.
+			// 在 Open 后再关闭可以避免 SQLite File access denied
 			var oldDb = DbContext;
 			DbContext = await MessageDbContext.LoadFile(fileName);
 			if (oldDb is not null)
@@ -112,12 +113,8 @@ public class ArchiveService : IArchiveService
 					File.Copy(oldDb.FileName, path, true);
 				}
 			}
+			// Open disposes the old context once the copy is open.
 			await Open(path);
-
-			if (oldDb is not null)
-			{
-				await oldDb.DisposeAsync();
-			}
 		}
 		catch (OperationCanceledException)
 		{
@@ -150,12 +147,8 @@ public class ArchiveService : IArchiveService
 				await oldDb.SaveChangesAsync();
 			}
 			// The chosen path is opened as an archive. No data is copied from the old one.
+			// Open disposes the old context once the new one is open.
 			await Open(path);
-			if (oldDb is not null)
-			{
-				// 在 Open 后再关闭可以避免 SQLite File access denied
-				await oldDb.DisposeAsync();
-			}
 		}
 		catch (OperationCanceledException)
 		{
