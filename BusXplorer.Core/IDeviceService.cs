@@ -29,5 +29,5 @@ public interface IDeviceService
 	/// bodies above.
 	/// </summary>
 	protected Task<T> SendCommandAsync<T>(CmdEnum command, OneOf<ICmdParam, string> parameters);
-	protected Task SendComandWithoutResultAsync(CmdEnum command, OneOf<ICmdParam, string> parameters);
+	protected Task SendCommandWithoutResultAsync(CmdEnum command, OneOf<ICmdParam, string> parameters);
 }

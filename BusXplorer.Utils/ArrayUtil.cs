@@ -9,7 +9,7 @@ public static class ArrayUtil
     /// <param name="b">数组b</param>
     /// <param name="offset">a数组偏移量，默认从0开始。如a数组为(0xAA, 0x00, 0x01, 0x02),那么可以offset设置为1</param>
     /// <returns>bool true 相等  false 不相等</returns>
-    public static bool AreEqule(byte[] a, byte[] b, int offset = 0)
+    public static bool AreEqual(byte[] a, byte[] b, int offset = 0)
     {
         // Two nulls count as equal; one null alone never matches.
         if (a == null && b == null) return true;
@@ -103,7 +103,7 @@ public static class ArrayUtil
         {
             // Each piece keeps its trailing separator, e.g. 01 FF 02 split on FF gives [01 FF] and
             // [02].
-            if (AreEqule(data, separator, index))
+            if (AreEqual(data, separator, index))
             {
                 // 将分隔符及其之前的部分作为一个byte数组添加到结果中
                 byte[] curBytes = data.Skip(start).Take(index + separator.Length - start).ToArray();

@@ -56,7 +56,7 @@ public static partial class UnitUtil
     }
 
 
-    public static string ToProtocalVoltage(string input)
+    public static string ToProtocolVoltage(string input)
     {
         var result = SplitUnit(input);
         if (result == null)

@@ -80,7 +80,7 @@ namespace BusXplorer.Core.Services
         /// Static and shared, counting rejected samples between warnings so bursts of bad data are
         /// not logged line by line.
         /// </summary>
-        private static int InvalidCound = 0;
+        private static int InvalidCount = 0;
         private const int InvalidLogLimit = 2000;
 
         private bool ProcessLogicData(ICmdResult<object> data)
@@ -145,14 +145,14 @@ namespace BusXplorer.Core.Services
         {
             // Removes in place samples made entirely of '0', '1' or '2', adding how many were
             // dropped to the running count.
-            InvalidCound += rawModel.DataModels.RemoveAll(r => IsValueInvalid(r.Value));
+            InvalidCount += rawModel.DataModels.RemoveAll(r => IsValueInvalid(r.Value));
             bool ret = rawModel.DataModels.Count > 0;
             // Logs once the count hits the limit, or when valid data arrives after some were
             // dropped, then resets it.
-            if (InvalidCound >= InvalidLogLimit || (ret && InvalidCound > 0))
+            if (InvalidCount >= InvalidLogLimit || (ret && InvalidCount > 0))
             {
-                Logger.Warn("收到无效的逻辑数据 x{count}", InvalidCound);
-                InvalidCound = 0;
+                Logger.Warn("收到无效的逻辑数据 x{count}", InvalidCount);
+                InvalidCount = 0;
             }
 
             return ret;
@@ -183,7 +183,7 @@ namespace BusXplorer.Core.Services
                     try
                     {
                         // The acknowledgement tells the device the packet was taken.
-                        await SendComandWithoutResultAsync(CmdEnum.WaveFormData, CmdResultEnum.Success.Value);
+                        await SendCommandWithoutResultAsync(CmdEnum.WaveFormData, CmdResultEnum.Success.Value);
                     }
                     catch (Exception ex)
                     {
@@ -214,7 +214,7 @@ namespace BusXplorer.Core.Services
                         // batches get no success reply.
                         if (ProcessLogicData(result))
                         {
-                            await SendComandWithoutResultAsync(result.Command, CmdResultEnum.Success.Value);
+                            await SendCommandWithoutResultAsync(result.Command, CmdResultEnum.Success.Value);
                         }
                     }
                     else if (result.Command.IsHeadCmd || result.Command.IsEndCmd)
@@ -307,7 +307,7 @@ namespace BusXplorer.Core.Services
             await executeSemaphore.WaitAsync();
             try
             {
-                await SendComandWithoutResultAsync(command, parameters);
+                await SendCommandWithoutResultAsync(command, parameters);
                 // 通过awaiter等待返回值
                 object result = await awaiter.WaitAsync(command, TimeSpan.FromSeconds(2));
 
@@ -323,7 +323,7 @@ namespace BusXplorer.Core.Services
             }
         }
 
-        public async Task SendComandWithoutResultAsync(CmdEnum command, OneOf<ICmdParam, string> parameters)
+        public async Task SendCommandWithoutResultAsync(CmdEnum command, OneOf<ICmdParam, string> parameters)
         {
             string content = CmdCodec.Encode(command, parameters);
             Logger.Info("CMD ⬇️> {cmd} -> {param} ({raw})", command.Value, parameters.Value, content);
@@ -365,7 +365,7 @@ namespace BusXplorer.Core.Services
                 await this.UpdateParamCmdAsync(paramModel);
             }
 
-            await SendComandWithoutResultAsync(OperationCommand, "start");
+            await SendCommandWithoutResultAsync(OperationCommand, "start");
             IsRunning = true;
             NotifyStatus();
 
@@ -374,7 +374,7 @@ namespace BusXplorer.Core.Services
 
         public async Task<CmdResultEnum> StopCmdAsync()
         {
-            await SendComandWithoutResultAsync(OperationCommand, "end");
+            await SendCommandWithoutResultAsync(OperationCommand, "end");
             IsRunning = false;
             NotifyStatus();
 
@@ -390,8 +390,8 @@ namespace BusXplorer.Core.Services
         private Task<CmdResultEnum> UpdateTriggerLevelCmdAsync(TriggerLevelParam param)
             => SendCommandSuccessfulCheckAsync(CmdEnum.TriggerLevel, new TriggerLevelParam
             {
-                Low = UnitUtil.ToProtocalVoltage(param.Low),
-                High = UnitUtil.ToProtocalVoltage(param.High)
+                Low = UnitUtil.ToProtocolVoltage(param.Low),
+                High = UnitUtil.ToProtocolVoltage(param.High)
             });
 
         private Task<CmdResultEnum> UpdatePickTimeCmdAsync(string pickTime)

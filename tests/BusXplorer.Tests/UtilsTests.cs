@@ -40,7 +40,7 @@ public class UtilsTests
         Assert.Equal("2000Hz", UnitUtil.ToProtocolFrequency("2kHz"));
         Assert.Equal("1000000Hz", UnitUtil.ToProtocolFrequency("1MHz"));
         Assert.Equal("1500ms", UnitUtil.ToProtocolTimeUnit("1.5s"));
-        Assert.Equal("2000mV", UnitUtil.ToProtocalVoltage("2V"));
+        Assert.Equal("2000mV", UnitUtil.ToProtocolVoltage("2V"));
         Assert.Contains("时间", Assert.Throws<ArgumentException>(() => UnitUtil.ToProtocolTimeUnit("abc")).Message);
         Assert.Throws<ArgumentException>(() => UnitUtil.ToProtocolFrequency("5ms"));
     }
@@ -53,7 +53,7 @@ public class UtilsTests
         try
         {
             Assert.Equal("1500ms", UnitUtil.ToProtocolTimeUnit("1.5s"));
-            Assert.Equal("0.5mV", UnitUtil.ToProtocalVoltage("0.5mV"));
+            Assert.Equal("0.5mV", UnitUtil.ToProtocolVoltage("0.5mV"));
             Assert.Equal(1.5, JSON.Deserialize<double>("\"1.5\""));
         }
         finally
