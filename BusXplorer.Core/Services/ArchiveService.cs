@@ -177,8 +177,7 @@ public class ArchiveService : IArchiveService
 
 	private void NotifyStatus()
 	{
-		var message = new ArchiveChangedMessage(DbContext);
-		WeakReferenceMessenger.Default.Send(message);
+		WeakReferenceMessenger.Default.Send(new ArchiveChangedMessage(DbContext));
 	}
 
 	public void Add(CANProto proto)

@@ -14,7 +14,7 @@ public static class ProtoEntityMapper
 			Channel = can.ChannelNumber,
 			Sequence = can.Sequence,
 			IsTransmit = can.IsTransmit,
-			DataLength = (int)can.DataLength,
+			DataLength = can.DataLength,
 			RawData = can.Data,
 			Protocol = CmdProtocolEnum.CAN.ToString(),
 			CanId = can.Id,
